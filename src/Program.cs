@@ -169,7 +169,7 @@ public static class Program {
       if(args.Length>0) {
         if(args[0]=="--verify-bundle" && args.Length==1) { Console.WriteLine("Verified "+library.References.Count+" BIN/XDF pairs"); return 0; }
         if(args[0]=="--verify-resources" && args.Length==1) {
-          using(var body=Theme.Body(12),display=Theme.Display(32)) {
+          using(Font body=Theme.Body(12),display=Theme.Display(32)) {
             if(!body.FontFamily.Name.Contains("Barlow") || !display.FontFamily.Name.Contains("Condensed")) throw new InvalidDataException("Embedded fonts missing");
             var assembly=Assembly.GetExecutingAssembly();
             using(var pinouts=assembly.GetManifestResourceStream("Xt660.Connections.json")) {
