@@ -198,19 +198,23 @@ public static class Program {
 }
 public sealed class ComPort : IBytePort, IDisposable {
   readonly SerialPort port;
+  // Mono's SerialPort sets the modem lines on open, which a pseudo-terminal (the socat pair that the
+  // ECU stand-in serves) refuses; under Mono such a port is then read and written as a file.
+  readonly FileStream tty; readonly Queue<byte> received=new Queue<byte>(); readonly byte[] chunk=new byte[4096]; System.Threading.Tasks.Task<int> pending;
   /// <summary>
   /// Opens the port at 9600 baud, 8 data bits, no parity, one stop bit and no handshake, then drops
   /// any bytes already buffered; if opening fails, the port is disposed before the exception is
   /// rethrown.
   /// </summary>
-  public ComPort(string name) { port=new SerialPort(name,9600,Parity.None,8,StopBits.One){Handshake=Handshake.None,DtrEnable=false,RtsEnable=false,ReadTimeout=100,WriteTimeout=5000,ReadBufferSize=1<<14,WriteBufferSize=4096,DiscardNull=false,ParityReplace=0}; try { port.Open(); port.DiscardInBuffer(); } catch { port.Dispose(); throw; } }
-  public int Available { get { return port.BytesToRead; } }
-  public void Write(byte[] bytes) { port.Write(bytes,0,bytes.Length); }
+  public ComPort(string name) { port=new SerialPort(name,9600,Parity.None,8,StopBits.One){Handshake=Handshake.None,DtrEnable=false,RtsEnable=false,ReadTimeout=100,WriteTimeout=5000,ReadBufferSize=1<<14,WriteBufferSize=4096}; try { port.Open(); port.DiscardInBuffer(); } catch(IOException) when(Type.GetType("Mono.Runtime")!=null) { port.Dispose(); port=null; tty=new FileStream(name,FileMode.Open,FileAccess.ReadWrite,FileShare.ReadWrite,1); } catch { port.Dispose(); throw; } }
+  public int Available { get { return port!=null ? port.BytesToRead : pending!=null && pending.IsCompleted ? Fill(0) : received.Count; } }
+  public void Write(byte[] bytes) { if(port==null) { tty.Write(bytes,0,bytes.Length); tty.Flush(); } else port.Write(bytes,0,bytes.Length); }
+  int Fill(int timeout) { if(pending==null) pending=tty.ReadAsync(chunk,0,chunk.Length); if(pending.Wait(timeout)) { foreach(byte b in chunk.Take(pending.Result)) received.Enqueue(b); pending=null; } return received.Count; }
   /// <summary>
   /// The timeout is clamped to at least 1 ms, and a timeout returns 0 bytes read instead of
   /// throwing.
   /// </summary>
-  public int Read(byte[] bytes,int offset,int count,int timeout) { port.ReadTimeout=Math.Max(1,timeout); try { return port.Read(bytes,offset,count); } catch(TimeoutException) { return 0; } }
-  public void Dispose() { port.Dispose(); }
+  public int Read(byte[] bytes,int offset,int count,int timeout) { if(port==null) { int n=0; if(received.Count==0) Fill(Math.Max(1,timeout)); while(n<count && received.Count>0) bytes[offset+n++]=received.Dequeue(); return n; } port.ReadTimeout=Math.Max(1,timeout); try { return port.Read(bytes,offset,count); } catch(TimeoutException) { return 0; } }
+  public void Dispose() { if(port!=null) port.Dispose(); else tty.Dispose(); }
 }
 }
