@@ -57,8 +57,7 @@ public sealed class BootClient:IDisposable{readonly IBytePort port;readonly Acti
  public void Connect(byte[] knownBoot,CancellationToken cancel){if(entered || echo.HasValue)throw new InvalidOperationException("Start a fresh connection.");if(knownBoot.Length!=2048)throw new ArgumentException("Invalid boot profile.");Exchange(Frame(1,0,knownBoot.Skip(1808).Take(16).ToArray()),0,3000,cancel);Exchange(Frame(2,1,new byte[0]),0,3000,cancel);entered=true;}
  /// <summary>
  /// The mode indexes the reply length, and the address is sent big-endian. Example: mode 2 at
- /// 0xF600 reads 512 bytes ending at 0xFFFF... actually 0xF7FF, which is allowed because 0xF600+512
- /// ≤ 65536.
+ /// 0xF600 reads 512 bytes ending at 0xF7FF, which is allowed because 0xF600+512 ≤ 65536.
  /// </summary>
  public byte[] Read(int address,int mode,CancellationToken cancel){if(!Connected)throw new IOException("Connect to the ECU first.");int[] lengths={2,16,512,2048,256,1024};if(mode<0 || mode>=lengths.Length || address<0 || address+lengths[mode]>65536)throw new ArgumentOutOfRangeException("address");return Exchange(Frame(3,(byte)mode,new[]{(byte)(address>>8),(byte)address}),lengths[mode],5000,cancel);}
  /// <summary>
