@@ -107,7 +107,7 @@ public sealed class Library {
   /// Adds big-endian 16-bit words over addresses 0x1800 to 0xF7FF, modulo 0x10000, so the bytes
   /// 0x12,0x34 at 0x1800 contribute 0x1234.
   /// </summary>
-  public static int Sum(byte[] data) { int u=Base(data),s=0; for(int i=0x1800-u;i<0xF800-u;i+=2)s=(s+((data[i]<<8)+data[i+1]))&0xFFFF; return s; }
+  public static int Sum(byte[] data) { int baseAddress=Base(data),s=0; for(int i=0x1800-baseAddress;i<0xF800-baseAddress;i+=2)s=(s+((data[i]<<8)+data[i+1]))&0xFFFF; return s; }
   static bool EqualsAt(byte[] bytes,int at,byte[] expected) { return at>=0 && at+expected.Length<=bytes.Length && expected.Select((b,i)=>bytes[at+i]==b).All(b=>b); }
   /// <summary>
   /// Besides checking code_family, this requires fixed byte sequences at two family-specific
@@ -147,12 +147,12 @@ public sealed class Library {
   /// (all 0xFF) or equal to KnownBoot, and it then corrects the checksum on a copy.
   /// </summary>
   public byte[] PrepareWrite(byte[] bytes) { Base(bytes); if(IdentifyApplication(bytes)==null)throw new InvalidDataException("BIN code or patch layout is not supported. Use the matching BIN and XDF."); var boot=bytes.Skip(0xF800-Base(bytes)).ToArray(); if(!boot.All(v=>v==0xFF)&&!boot.SequenceEqual(KnownBoot()))throw new InvalidDataException("BIN contains a different boot. Boot replacement is not supported."); var b=(byte[])bytes.Clone(); int at=0xF7FC-Base(b),value=((b[at]<<8)+b[at+1]+0xAA55-Sum(b))&0xFFFF; b[at]=(byte)(value>>8);b[at+1]=(byte)value; if(Sum(b)!=0xAA55)throw new InvalidDataException("Automatic checksum verification failed."); return b; }
-  public FileCheck Inspect(byte[] bytes,string name) { int u=Base(bytes),s=Sum(bytes); var r=Identify(bytes); return new FileCheck{filename=name,sha256=Hash(bytes),bytes=bytes.Length,base_address=u,matched=r!=null,identity=(r==null?"Unrecognised BIN":r.Definition.label),variant=(r==null?"":r.Definition.variant),family=(r==null?null:r.Definition.code_family),checksum="0x"+s.ToString("X4"),checksum_pass=r!=null&&s==0xAA55,boot=bytes.Skip(0xF800-u).All(v=>v==0xFF)?"FF placeholder; boot not captured":"Populated"}; }
+  public FileCheck Inspect(byte[] bytes,string name) { int baseAddress=Base(bytes),s=Sum(bytes); var r=Identify(bytes); return new FileCheck{filename=name,sha256=Hash(bytes),bytes=bytes.Length,base_address=baseAddress,matched=r!=null,identity=(r==null?"Unrecognised BIN":r.Definition.label),variant=(r==null?"":r.Definition.variant),family=(r==null?null:r.Definition.code_family),checksum="0x"+s.ToString("X4"),checksum_pass=r!=null&&s==0xAA55,boot=bytes.Skip(0xF800-baseAddress).All(v=>v==0xFF)?"FF placeholder; boot not captured":"Populated"}; }
   /// <summary>
   /// The new word is old + 0xAA55 - sum: with a sum of 0x1234 and an old word of 0, it becomes
   /// 0x9821, and the sum becomes 0x1234 + 0x9821 = 0xAA55.
   /// </summary>
-  public byte[] CorrectCopy(byte[] input) { Reference r=Identify(input); if(r==null) throw new InvalidDataException("Unrecognised code or incomplete patch; checksum saving is unavailable."); var b=(byte[])input.Clone(); int u=Base(b),at=0xF7FC-u,value=((b[at]<<8)+b[at+1]+0xAA55-Sum(b))&0xFFFF; b[at]=(byte)(value>>8);b[at+1]=(byte)value; if(Sum(b)!=0xAA55)throw new InvalidDataException("Checksum verification failed"); return b; }
+  public byte[] CorrectCopy(byte[] input) { Reference r=Identify(input); if(r==null) throw new InvalidDataException("Unrecognised code or incomplete patch; checksum saving is unavailable."); var b=(byte[])input.Clone(); int baseAddress=Base(b),at=0xF7FC-baseAddress,value=((b[at]<<8)+b[at+1]+0xAA55-Sum(b))&0xFFFF; b[at]=(byte)(value>>8);b[at+1]=(byte)value; if(Sum(b)!=0xAA55)throw new InvalidDataException("Checksum verification failed"); return b; }
   /// <summary>
   /// The output may not be the input path (case-insensitive) or an existing file whose hash equals
   /// a registered reference, and the written file is read back and compared.
